@@ -17,12 +17,6 @@ namespace TeltaDex
         // SV2 SIMULATED TRUCK
         // =========================
 
-        private Sv2VehicleState _sv2Vehicle;
-        private Sv2VehicleState _sv2Vehicle2;
-        private Sv2VehicleState _sv2Vehicle3;
-        private Sv2VehicleState _sv2Vehicle4;
-        private System.Windows.Forms.Timer _sv2Timer;
-
         /// <summary>
         /// Timer period for every vehicle's state machine. The 1500 ms freshness window equals six
         /// ticks, and the 1800 ms idle dwell is a little over seven.
@@ -34,20 +28,6 @@ namespace TeltaDex
         /// </summary>
         private const double SV2_SLOW_DIST_M = 22.0;
 
-        private readonly List<PuntoVehicleState> _puntoVehicles = new List<PuntoVehicleState>();
-        /// <summary>
-        /// Spawn request ids start here and only increase, so each pending creation gets its own id
-        /// to look up when the simulator answers.
-        /// </summary>
-        private uint _nextPuntoCreateReq = 100;
-        private string _dbgPuntoFleet = "-";
-        private Microsoft.FlightSimulator.SimConnect.SimConnect _sim = null;
-        private string _dbgSv2 = "-";
-        /// <summary>
-        /// Maps each spawn request id to the vehicle that asked for it, so the creation reply can
-        /// be tied back to the right vehicle.
-        /// </summary>
-        private readonly Dictionary<uint, PuntoVehicleState> _puntoCreateReqToVehicle = new Dictionary<uint, PuntoVehicleState>();
 
 
         /// <summary>

@@ -45,7 +45,7 @@ private void SetKnobOpen(uint knobObjId, bool open)
     // 2) Fallback: legacy ON/OFF events (ignoring param)
     try
     {
-        _sim.TransmitClientEvent(knobObjId, open ? EVENTS.KNOB_BEACON_ON : EVENTS.KNOB_BEACON_OFF, 0u,
+        _sim.TransmitClientEvent(knobObjId, open ? EVENTS.BEACON_LIGHTS_ON : EVENTS.BEACON_LIGHTS_OFF, 0u,
             EVENT_GROUPS.GROUP0, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
     }
     catch { }

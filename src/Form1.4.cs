@@ -632,6 +632,15 @@ namespace TeltaDex
             }
         }
 
+        private void Sv1Tick()
+        {
+            if (!SV1_ENABLED) return;
+            if (_sim == null || !_connected) return;
+            if (_sv1Vehicle == null || _sv1Route == null || _sv1Spawn == null || _sv1Vehicle.ObjId == 0) return;
+
+            MoveSv1VehicleStraight();
+        }
+
         #region InitializeComponent (UI minimal)
 
         /// <summary>
@@ -888,9 +897,6 @@ namespace TeltaDex
                     if (lblLon != null) lblLon.Text = ".";
                     if (lblHdg != null) lblHdg.Text = ".";
                     if (lblGnd != null) lblGnd.Text = ".";
-                    // lblVdgs is set twice in a row. The "." assignment is the one that stays
-                    // visible.
-                    if (lblVdgs != null) lblVdgs.Text = ".";
                     if (lblDist != null) lblDist.Text = ".";
                 }));
             }

@@ -13,7 +13,7 @@ namespace TeltaDex
 {
     public partial class Form1 : Form
     {
-        private class VdgsInstance
+        private partial class VdgsInstance
         {
             public string groupIndex { get; set; }
             public string containerTitle { get; set; }
@@ -50,6 +50,10 @@ namespace TeltaDex
         }
 
         private enum AI_CREATE_REQ : uint
+        {
+            Dummy = 0
+        }
+        private enum AI_REMOVE_REQ : uint
         {
             Dummy = 0
         }

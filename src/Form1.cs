@@ -28,10 +28,8 @@ namespace TeltaDex
         private const int SV2_FLEET_MAX_VEHICLES = 4;
         private const int PUNTO_MAX_ACTIVE_VEHICLES = 4;
         private const bool SV2_ENABLED = true;
-        private const int SV2_TICK_MS = 250;
         private const int SV2_MAX_ACTIVE_VEHICLES = 4;
         private const int SV2_ROUNDTRIPS_BEFORE_ROTATE = 3;
-        private const double SV2_SLOW_DIST_M   = 22.0;
         private const double SV2_ARRIVE_DIST_M = 12.0;
         private const int SV2_DWELL_MS = 1800;
 
