@@ -325,7 +325,7 @@ namespace TeltaDex
                     if (lblHdg != null) lblHdg.Text = "";
                     if (lblGnd != null) lblGnd.Text = "";
 
-                    if (lblVdgs != null) lblVdgs.Text = "VDGS: idle | dbg=" + _lastDbg;
+                    if (lblVdgs != null) lblVdgs.Text = text;
                     
                 }));
 

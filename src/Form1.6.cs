@@ -38,6 +38,8 @@ namespace TeltaDex
             _sim.RegisterDataDefineStruct<UserPosData>(DEFINITIONS.UserPos);
 
             // User/aircraft data
+            _sim.AddToDataDefinition(DEFINITIONS.PlaneNum, "PLANE LATITUDE", "degrees", SIMCONNECT_DATATYPE.FLOAT64, 0.0f, 0);
+            _sim.AddToDataDefinition(DEFINITIONS.PlaneNum, "PLANE LONGITUDE", "degrees", SIMCONNECT_DATATYPE.FLOAT64, 0.0f, 0);
             _sim.AddToDataDefinition(DEFINITIONS.PlaneNum, "GPS POSITION LAT", "degrees", SIMCONNECT_DATATYPE.FLOAT64, 0.0f, 0);
             _sim.AddToDataDefinition(DEFINITIONS.PlaneNum, "GPS POSITION LON", "degrees", SIMCONNECT_DATATYPE.FLOAT64, 0.0f, 0);
             _sim.AddToDataDefinition(DEFINITIONS.PlaneNum, "PLANE HEADING DEGREES TRUE", "degrees", SIMCONNECT_DATATYPE.FLOAT64, 0.0f, 0);
