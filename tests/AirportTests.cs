@@ -103,10 +103,10 @@ namespace TeltaDex.Tests
 
             using (App app = App.StartConnected(AT_P208))
             {
-                app.Until(() => routes.All(r => App.Vehicles(app).Any(v => App.DistanceM(v, r.P1) < 0.5)), "a vehicle at each P1");
-                app.Until(() => routes.All(r => App.Vehicles(app).Any(v => App.DistanceM(v, r.P2) < 0.01
+                app.Until(() => routes.All(r => app.Vehicles().Any(v => App.DistanceM(v, r.P1) < 0.5)), "a vehicle at each P1");
+                app.Until(() => routes.All(r => app.Vehicles().Any(v => App.DistanceM(v, r.P2) < 0.01
                     && Math.Abs(v.Heading - bearing(r.P2, r.P1)) < 0.5)), "each vehicle placed on its P2 facing P1", 30);
-                app.Until(() => routes.All(r => App.Vehicles(app).Any(v => App.DistanceM(v, r.P2) > 5.0
+                app.Until(() => routes.All(r => app.Vehicles().Any(v => App.DistanceM(v, r.P2) > 5.0
                     && App.DistanceM(v, r.P1) < distance(r.P1, r.P2)
                     && Math.Abs(v.Heading - bearing(r.P2, r.P1)) < 0.5)), "each vehicle heading back to P1", 15);
             }

@@ -136,10 +136,10 @@ namespace TeltaDex.Tests
 
         public List<SimObjectView> Objects(string title) => Ui(() => SimConnect.SnapshotObjects()).Where(o => o.Title == title).ToList();
 
-        public static List<SimObjectView> Vehicles(App app)
+        public List<SimObjectView> Vehicles()
         {
             var titles = Lime["serviceVehicleTitles"].Select(t => (string)t).ToList();
-            return app.Ui(() => SimConnect.SnapshotObjects()).Where(o => titles.Contains(o.Title)).ToList();
+            return Ui(() => SimConnect.SnapshotObjects()).Where(o => titles.Contains(o.Title)).ToList();
         }
 
         public IDictionary<string, double> UserLvars() => Ui(() => SimConnect.SnapshotUserLvars());

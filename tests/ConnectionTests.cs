@@ -66,14 +66,14 @@ namespace TeltaDex.Tests
             string scenario = App.UserAtStand(App.Stand("P208"), 40);
             using (App app = App.StartConnected(scenario))
             {
-                app.Until(() => App.PART_TITLES.All(t => app.Objects(t).Count == 1) && App.Vehicles(app).Count == 3, "parts and vehicles");
+                app.Until(() => App.PART_TITLES.All(t => app.Objects(t).Count == 1) && app.Vehicles().Count == 3, "parts and vehicles");
 
                 File.Delete(app.ScenarioPath);
                 app.Until(() => app.ButtonText == "Connect", "the disconnected window");
                 Assert.Equal("VDGS: Disconnected", app.Status);
                 Assert.EndsWith("— Disconnected", app.Title);
                 Assert.Empty(App.PART_TITLES.SelectMany(app.Objects));
-                Assert.Empty(App.Vehicles(app));
+                Assert.Empty(app.Vehicles());
 
                 app.WriteScenario(scenario);
                 app.ClickConnect();

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -101,29 +102,27 @@ namespace TeltaDex.Tests
         [Fact]
         public void StandLock_SwitchesOnlyWhenClearlyCloser_AndReleasesBeyond130m()
         {
-            double[] a;
             using (App app = App.StartConnected(App.UserAtStand(P208, 10)))
             {
+                Action<JToken, double> rightOf = (stand, m) =>
+                {
+                    double[] p = FromStop(stand, 0, m);
+                    app.WriteScenario(App.User(p[0], p[1]));
+                };
                 app.Until(() => app.Status.Contains("| STAND P208"), "the lock on P208");
 
                 // P210 is 150 m to the right of P208: at 80 m from P208 and 70 m from P210 the
                 // lock stays, at 95 m and 55 m it switches.
-                a = FromStop(P208, 0, 80);
-                app.WriteScenario(App.User(a[0], a[1]));
+                rightOf(P208, 80);
                 Thread.Sleep(1500);
                 Assert.Contains("| STAND P208", app.Status);
-
-                a = FromStop(P208, 0, 95);
-                app.WriteScenario(App.User(a[0], a[1]));
+                rightOf(P208, 95);
                 app.Until(() => app.Status.Contains("| STAND P210"), "the switch to P210");
 
-                a = FromStop(P210, 0, 120);
-                app.WriteScenario(App.User(a[0], a[1]));
+                rightOf(P210, 120);
                 Thread.Sleep(1500);
                 Assert.Contains("| STAND P210", app.Status);
-
-                a = FromStop(P210, 0, 140);
-                app.WriteScenario(App.User(a[0], a[1]));
+                rightOf(P210, 140);
                 app.Until(() => app.Status.Contains("| STAND (none)"), "the release");
             }
         }

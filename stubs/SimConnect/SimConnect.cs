@@ -146,6 +146,8 @@ namespace Microsoft.FlightSimulator.SimConnect
         }
 
         private static SimConnect _current;
+        private static MethodInfo _postMessage;
+        private static Type _msgType;
 
         private readonly string _scenarioPath;
         private readonly IntPtr _hWnd;
@@ -364,12 +366,15 @@ namespace Microsoft.FlightSimulator.SimConnect
         /// </summary>
         private static void PostToWindow(IntPtr hWnd, uint message)
         {
-            Assembly forms = typeof(Control).Assembly;
-            Type msgType = forms.GetType("System.Windows.Forms.Msg", true);
-            MethodInfo post = forms.GetType("System.Windows.Forms.XplatUI", true).GetMethod("PostMessage",
-                BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null,
-                new[] { typeof(IntPtr), msgType, typeof(IntPtr), typeof(IntPtr) }, null);
-            post.Invoke(null, new object[] { hWnd, Enum.ToObject(msgType, message), IntPtr.Zero, IntPtr.Zero });
+            if (_postMessage == null)
+            {
+                Assembly forms = typeof(Control).Assembly;
+                _msgType = forms.GetType("System.Windows.Forms.Msg", true);
+                _postMessage = forms.GetType("System.Windows.Forms.XplatUI", true).GetMethod("PostMessage",
+                    BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null,
+                    new[] { typeof(IntPtr), _msgType, typeof(IntPtr), typeof(IntPtr) }, null);
+            }
+            _postMessage.Invoke(null, new object[] { hWnd, Enum.ToObject(_msgType, message), IntPtr.Zero, IntPtr.Zero });
         }
 
         // =========================================================
