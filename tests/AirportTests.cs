@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -138,10 +137,10 @@ namespace TeltaDex.Tests
                 string newRoute = (string)Field(v, "RouteId");
                 Assert.NotEqual(route, newRoute);
                 Assert.DoesNotContain(newRoute, new[] { "_sv2Vehicle2", "_sv2Vehicle3", "_sv2Vehicle4" }.Select(f => app.Ui(() => (string)Field(Field(app.Form, f), "RouteId"))));
-                Assert.DoesNotContain(app.Ui(() => SimConnect.SnapshotObjects()), o => o.Id == obj);
+                Assert.DoesNotContain(app.Snapshot(), o => o.Id == obj);
 
                 JToken p1 = InstalledAirport.Config["serviceVehicleSpawnPoints"].Single(p => (string)p["id"] == (string)Field(v, "SpawnPoint01Id"));
-                app.Until(() => app.Ui(() => SimConnect.SnapshotObjects())
+                app.Until(() => app.Snapshot()
                     .Any(o => o.Id != obj && o.Title == (string)Field(v, "SimTitle") && App.DistanceM(o, p1) < 0.5), "the vehicle again on its new P1");
             }
         }

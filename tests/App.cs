@@ -134,12 +134,14 @@ namespace TeltaDex.Tests
             else File.Move(tmp, ScenarioPath);
         }
 
-        public List<SimObjectView> Objects(string title) => Ui(() => SimConnect.SnapshotObjects()).Where(o => o.Title == title).ToList();
+        public IList<SimObjectView> Snapshot() => Ui(() => SimConnect.SnapshotObjects());
+
+        public List<SimObjectView> Objects(string title) => Snapshot().Where(o => o.Title == title).ToList();
 
         public List<SimObjectView> Vehicles()
         {
             var titles = Lime["serviceVehicleTitles"].Select(t => (string)t).ToList();
-            return Ui(() => SimConnect.SnapshotObjects()).Where(o => titles.Contains(o.Title)).ToList();
+            return Snapshot().Where(o => titles.Contains(o.Title)).ToList();
         }
 
         public IDictionary<string, double> UserLvars() => Ui(() => SimConnect.SnapshotUserLvars());
