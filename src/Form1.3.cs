@@ -562,7 +562,7 @@ private string GetDoorFamilyLvarName(DoorFamily fam)
 private void EnsureDoorFamilyDefinition(DoorFamily fam)
 {
     int i = (int)fam;
-    // The definition is registered once per family. It is retried on later writes only if
+    // The definition is registered once per family on each connection. It is retried on later writes only if
     // registration threw, because the done flag is set only after both calls succeed.
     if (_doorLvarDefDone[i]) return;
     if (_sim == null) return;

@@ -918,6 +918,8 @@ namespace TeltaDex
             _runOccupied.Clear();
             _runLastOccupiedUtc.Clear();
             _foundOccupiedThisScanByRun.Clear();
+
+            for (int i = 0; i < _doorLvarDefDone.Length; i++) _doorLvarDefDone[i] = false;
         }
 
 

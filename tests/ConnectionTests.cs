@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace TeltaDex.Tests
@@ -64,9 +66,22 @@ namespace TeltaDex.Tests
         public void SimulatorQuit_RemovesVehiclesAndParts_GoesDisconnected_AndConnectsAgain()
         {
             string scenario = App.UserAtStand(App.Stand("P208"), 40);
+            JToken basc = App.Lime["hangarDoors"].Single(d => ((string)d["containerTitle"]).Contains("BASC"));
+            Func<double, string> nearBasc = m =>
+            {
+                double[] p = App.Offset((double)basc["lat"], (double)basc["lon"], -m, 0.0, 0.0);
+                return App.User(p[0], p[1]);
+            };
             using (App app = App.StartConnected(scenario))
             {
+                Func<double> bascLvar = () => app.UserLvars().TryGetValue("L:DALRIRIO_DOOR_BASC", out double v) ? v : double.NaN;
                 app.Until(() => App.PART_TITLES.All(t => app.Objects(t).Count == 1) && app.Vehicles().Count == 3, "parts and vehicles");
+
+                // The door family's variable is written once on this connection, and left at 0.
+                app.WriteScenario(nearBasc((double)basc["openRadiusM"] - 5));
+                app.Until(() => bascLvar() == 1.0, "the BASC door open");
+                app.WriteScenario(nearBasc((double)basc["closeRadiusM"] + 10));
+                app.Until(() => bascLvar() == 0.0, "the BASC door closed");
 
                 File.Delete(app.ScenarioPath);
                 app.Until(() => app.ButtonText == "Connect", "the disconnected window");
@@ -78,6 +93,10 @@ namespace TeltaDex.Tests
                 app.WriteScenario(scenario);
                 app.ClickConnect();
                 app.Until(() => app.ButtonText == "Quit", "the second connection");
+
+                // The door job works on the new connection too.
+                app.WriteScenario(nearBasc((double)basc["openRadiusM"] - 5));
+                app.Until(() => bascLvar() == 1.0, "the BASC door open on the second connection");
             }
         }
 
