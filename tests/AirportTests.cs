@@ -22,11 +22,6 @@ namespace TeltaDex.Tests
             return new[] { polygon.Average(v => (double)v[0]), polygon.Average(v => (double)v[1]) };
         }
 
-        private static double[] Point(JToken p, double northM = 0.0, double eastM = 0.0)
-        {
-            return App.Offset((double)p["lat"], (double)p["lon"], northM, eastM, 0.0);
-        }
-
         [Fact]
         public void RunwayStopBars_LightWhileTheHoldIsOccupied_AndGoOut8sAfterItClears()
         {
@@ -61,27 +56,22 @@ namespace TeltaDex.Tests
         public void HangarDoor_OpensItsFamilyWithinTheOpenRadius_AndClosesBeyondTheCloseRadius()
         {
             JToken[] doors = App.Lime["hangarDoors"].ToArray();
-            JToken basc = doors.Single(d => ((string)d["containerTitle"]).Contains("BASC"));
-            Func<double, string> nearBasc = m =>
-            {
-                double[] p = Point(basc, -m);
-                return App.User(p[0], p[1]);
-            };
+            JToken basc = App.Door("BASC");
 
             using (App app = App.StartConnected(AT_P208))
             {
                 app.Until(() => doors.All(d => app.Objects(KNOB).Count(o => App.DistanceM(o, d) < 0.5) == 1), "a knob at each door");
                 Assert.Empty(app.UserLvars());
 
-                app.WriteScenario(nearBasc((double)basc["openRadiusM"] - 5));
+                app.WriteScenario(App.UserSouthOf(basc, (double)basc["openRadiusM"] - 5));
                 app.Until(() => app.UserLvars().TryGetValue("L:DALRIRIO_DOOR_BASC", out double v) && v == 1.0, "the BASC door open");
                 Assert.Single(app.UserLvars());
 
-                app.WriteScenario(nearBasc((double)basc["closeRadiusM"] - 10));
+                app.WriteScenario(App.UserSouthOf(basc, (double)basc["closeRadiusM"] - 10));
                 Thread.Sleep(1500);
                 Assert.Equal(1.0, app.UserLvars()["L:DALRIRIO_DOOR_BASC"]);
 
-                app.WriteScenario(nearBasc((double)basc["closeRadiusM"] + 10));
+                app.WriteScenario(App.UserSouthOf(basc, (double)basc["closeRadiusM"] + 10));
                 app.Until(() => app.UserLvars()["L:DALRIRIO_DOOR_BASC"] == 0.0, "the BASC door closed");
             }
         }

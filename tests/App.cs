@@ -169,6 +169,17 @@ namespace TeltaDex.Tests
 
         public static JToken Stand(string id) => Lime["stands"].First(s => (string)s["id"] == id);
 
+        public static JToken Door(string family) => Lime["hangarDoors"].Single(d => ((string)d["containerTitle"]).Contains(family));
+
+        /// <summary>
+        /// The user aircraft on the ground southM south of a point of the airport file.
+        /// </summary>
+        public static string UserSouthOf(JToken point, double southM)
+        {
+            double[] p = Offset((double)point["lat"], (double)point["lon"], -southM, 0.0, 0.0);
+            return User(p[0], p[1]);
+        }
+
         // ------------------------------------------------------------
         // Geometry and waiting
         // ------------------------------------------------------------

@@ -66,21 +66,16 @@ namespace TeltaDex.Tests
         public void SimulatorQuit_RemovesVehiclesAndParts_GoesDisconnected_AndConnectsAgain()
         {
             string scenario = App.UserAtStand(App.Stand("P208"), 40);
-            JToken basc = App.Lime["hangarDoors"].Single(d => ((string)d["containerTitle"]).Contains("BASC"));
-            Func<double, string> nearBasc = m =>
-            {
-                double[] p = App.Offset((double)basc["lat"], (double)basc["lon"], -m, 0.0, 0.0);
-                return App.User(p[0], p[1]);
-            };
+            JToken basc = App.Door("BASC");
             using (App app = App.StartConnected(scenario))
             {
                 Func<double> bascLvar = () => app.UserLvars().TryGetValue("L:DALRIRIO_DOOR_BASC", out double v) ? v : double.NaN;
                 app.Until(() => App.PART_TITLES.All(t => app.Objects(t).Count == 1) && app.Vehicles().Count == 3, "parts and vehicles");
 
                 // The door family's variable is written once on this connection, and left at 0.
-                app.WriteScenario(nearBasc((double)basc["openRadiusM"] - 5));
+                app.WriteScenario(App.UserSouthOf(basc, (double)basc["openRadiusM"] - 5));
                 app.Until(() => bascLvar() == 1.0, "the BASC door open");
-                app.WriteScenario(nearBasc((double)basc["closeRadiusM"] + 10));
+                app.WriteScenario(App.UserSouthOf(basc, (double)basc["closeRadiusM"] + 10));
                 app.Until(() => bascLvar() == 0.0, "the BASC door closed");
 
                 File.Delete(app.ScenarioPath);
@@ -95,7 +90,7 @@ namespace TeltaDex.Tests
                 app.Until(() => app.ButtonText == "Quit", "the second connection");
 
                 // The door job works on the new connection too.
-                app.WriteScenario(nearBasc((double)basc["openRadiusM"] - 5));
+                app.WriteScenario(App.UserSouthOf(basc, (double)basc["openRadiusM"] - 5));
                 app.Until(() => bascLvar() == 1.0, "the BASC door open on the second connection");
             }
         }
