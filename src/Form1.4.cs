@@ -789,7 +789,8 @@ namespace TeltaDex
                 // 1) PRIMA carico DB + coordinate (così JSON stands arrivano)
                 LoadAirportJsonOrDefaults(null);
 
-                // 2) POI apro SimConnect e setup
+                // 2) POI apro SimConnect e setup (una sessione ancora aperta viene chiusa prima)
+                try { _sim?.Dispose(); } catch { }
                 _sim = new SimConnect(APP_NAME, this.Handle, WM_USER_SIMCONNECT, null, 0);
 
                 _sim.OnRecvOpen += Sim_OnRecvOpen;
@@ -806,6 +807,8 @@ namespace TeltaDex
             }
             catch (Exception ex)
             {
+                try { _sim?.Dispose(); } catch { }
+                _sim = null;
                 MessageBox.Show("Connect fallita: " + ex.Message);
                 SetStatusDisconnected();
             }

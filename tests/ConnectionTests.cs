@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -30,6 +31,22 @@ namespace TeltaDex.Tests
             {
                 app.Until(() => App.PART_TITLES.All(t => app.Objects(t).Count == 1), "the eight VDGS parts");
                 Assert.Equal("Waiting for airport… (start a flight)", app.Status);
+            }
+        }
+
+        [Fact]
+        public void Connect_PressedTwiceBeforeTheOpenReply_KeepsOneSession()
+        {
+            using (App app = App.Start(NO_AIRCRAFT_YET))
+            {
+                int before = app.Ui(() => SimConnect.SnapshotOpenClients());
+                app.Ui(() =>
+                {
+                    ((Button)app.Find("btnConnect")).PerformClick();
+                    ((Button)app.Find("btnConnect")).PerformClick();
+                });
+                app.Until(() => app.ButtonText == "Quit", "the connection");
+                Assert.Equal(before + 1, app.Ui(() => SimConnect.SnapshotOpenClients()));
             }
         }
 

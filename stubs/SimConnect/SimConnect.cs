@@ -146,6 +146,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         }
 
         private static SimConnect _current;
+        private static int _openClients;
         private static MethodInfo _postMessage;
         private static Type _msgType;
 
@@ -181,6 +182,7 @@ namespace Microsoft.FlightSimulator.SimConnect
             _userEvent = UserEventWin32;
             ReadScenario();
             _current = this;
+            _openClients++;
             Console.WriteLine("[sim] client '" + szName + "' connected, scenario " + _scenarioPath);
 
             _lastFrameUtc = DateTime.UtcNow;
@@ -203,6 +205,11 @@ namespace Microsoft.FlightSimulator.SimConnect
                 Id = o.Id, Title = o.Title, Lat = o.Lat, Lon = o.Lon, Heading = o.Heading
             }).ToList();
         }
+
+        /// <summary>
+        /// The connections opened and not yet closed, as a simulator lists its clients.
+        /// </summary>
+        public static int SnapshotOpenClients() => _openClients;
 
         public static IDictionary<string, double> SnapshotUserLvars()
         {
@@ -345,6 +352,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         {
             if (_closed) return;
             _closed = true;
+            _openClients--;
             _frame.Stop();
             _frame.Dispose();
             _messages.Clear();
