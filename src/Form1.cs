@@ -689,6 +689,7 @@ namespace TeltaDex
         {
             _puntoRoutes.Clear();
             _puntoVehicles.Clear();
+            _sv2FleetVehicles.Clear();
             _dbgPuntoFleet = "PUNTO no cfg";
 
             try
@@ -835,9 +836,8 @@ for (int fi = 0; fi < fleetCount; fi++)
         DebugTag = "FV" + (fi + 1).ToString("00", CultureInfo.InvariantCulture)
     };
 
-    // Fleet vehicles are added to _sv2FleetVehicles, which this method never clears, while the log
-    // line counts _puntoVehicles. Calling the load twice therefore keeps the vehicles from the
-    // first call.
+    // Fleet vehicles go into _sv2FleetVehicles, which the load empties first, while the log line
+    // counts _puntoVehicles.
     _sv2FleetVehicles.Add(vv);
 }
 
