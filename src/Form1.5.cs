@@ -389,9 +389,9 @@ private IEnumerable<string> EnumerateCommunityRoots()
         {
             // priorità: ICAO forzato -> DB vicino -> ICAO corrente -> fallback LIME
             string icao = (forceIcao ?? "").Trim().ToUpperInvariant();
-            if (icao.Length != 4)
+            if (icao.Length != 4 || icao == "----")
                 icao = (_dbNearestIcao ?? "").Trim().ToUpperInvariant();
-            if (icao.Length != 4)
+            if (icao.Length != 4 || icao == "----")
                 icao = (_airportIcao ?? "").Trim().ToUpperInvariant();
             if (icao.Length != 4 || icao == "----")
                 icao = "LIME";

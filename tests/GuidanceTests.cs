@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -154,6 +155,13 @@ namespace TeltaDex.Tests
             {
                 app.Until(() => app.Status.StartsWith("VDGS: SLOW | CENTER | STAND T1"), "guidance at T1");
                 Assert.Contains("ICAO LTST", app.Title);
+
+                // Connecting again after the simulator quit loads this airport, not the default one.
+                File.Delete(app.ScenarioPath);
+                app.Until(() => app.ButtonText == "Connect", "the disconnected window");
+                app.WriteScenario(App.UserAtStand(InstalledAirport.Stand, 10));
+                app.ClickConnect();
+                app.Until(() => app.Status.StartsWith("VDGS: SLOW | CENTER | STAND T1"), "guidance at T1 on the second connection");
             }
         }
     }
