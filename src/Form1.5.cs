@@ -837,6 +837,8 @@ _dbgHangar = $"HD_LOAD ok icao={_airportIcao} hangarDoors={_hangarDoors.Count} (
                 _stopBars = (_airportCfg != null && _airportCfg.stopBars != null) ? _airportCfg.stopBars : new List<StopBarCfg>();
 				
                 _rwyPoly = null;
+                _runOccupied.Clear();
+                _runLastOccupiedUtc.Clear();
                 BuildRunwayMapsFromAirportCfg();
                 try
                 {

@@ -29,6 +29,7 @@ namespace TeltaDex.Tests
             double[] outside = App.Offset(hold[0], hold[1], 0, 1000, 0);
             JToken[] bars = App.Lime["stopBars"].ToArray();
 
+            using (new InstalledAirport())
             using (App app = App.StartConnected(AT_P208 + App.Traffic(outside[0], outside[1])))
             {
                 Thread.Sleep(3000);
@@ -49,6 +50,12 @@ namespace TeltaDex.Tests
                 // The user aircraft on the hold counts as well.
                 app.WriteScenario(App.User(hold[0], hold[1]) + App.Traffic(outside[0], outside[1]));
                 app.Until(() => app.Objects(STOPBAR_RED).Count == bars.Length, "the red bars for the user aircraft");
+
+                // At another airport with the same run key the runway starts free.
+                app.WriteScenario(App.UserAtStand(InstalledAirport.Stand, 40) + App.Traffic(outside[0], outside[1]));
+                app.Until(() => app.Status.Contains("| STAND T1"), "armed at LTST");
+                Thread.Sleep(3000);
+                Assert.Empty(app.Objects(STOPBAR_RED));
             }
         }
 

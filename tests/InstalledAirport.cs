@@ -8,7 +8,7 @@ namespace TeltaDex.Tests
     /// <summary>
     /// Test data: airport LTST in an installed package, found as the program finds one
     /// (UserCfg.opt in the user's application-data folder names the packages folder). One stand,
-    /// T1, and six service-vehicle routes.
+    /// T1, a RUN28 stop bar and hold, and six service-vehicle routes.
     /// </summary>
     internal sealed class InstalledAirport : IDisposable
     {
@@ -45,6 +45,8 @@ namespace TeltaDex.Tests
         {
             const double LAT = 45.9, LON = 9.9;
             double[] vdgs = App.Offset(LAT, LON, 30, 0, 90);
+            double[] hold = App.Offset(LAT, LON, 500, 0, 0);
+            Func<double, double, double[]> corner = (north, east) => App.Offset(hold[0], hold[1], north, east, 0);
             Func<int, double, object> spawnPoint = (i, north) =>
             {
                 double[] p = App.Offset(LAT, LON, -200 + north, 40 * i, 0);
@@ -56,6 +58,8 @@ namespace TeltaDex.Tests
                 icao = "LTST",
                 stands = new[] { new { id = "T1", stopLat = LAT, stopLon = LON, hdgTrue = 90.0, vdgsId = 1 } },
                 vdgsInstances = new[] { new { id = 1, name = "VDGS T1", lat = vdgs[0], lon = vdgs[1], alt = 0.0, heading = 270.0 } },
+                stopBars = new[] { new { id = "T28-1", containerTitle = "dalririo_BarraStop_01", displayName = "I-LTST-RUN28 HLD 1", lat = hold[0], lon = hold[1], alt = 0.0, heading = 180.0 } },
+                holdAreas = new { surfacePolygons = new[] { new { id = "LTST_RUN28_SURFACE", polygon = new[] { corner(-20, -20), corner(-20, 20), corner(20, 20), corner(20, -20) } } } },
                 serviceVehicleTitles = new[] { "dalririo_PuntoAnim_BGY", "dalririo_PuntoAnim_ALDELIN" },
                 serviceVehicleSpawnPoints = Enumerable.Range(1, ROUTES).SelectMany(i => new[] { spawnPoint(i, 0), spawnPoint(i, 100) }),
                 serviceVehicleRoutes = Enumerable.Range(1, ROUTES).Select(i => new
