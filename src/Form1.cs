@@ -44,13 +44,13 @@ namespace TeltaDex
         private Sv1VehicleState _sv1Vehicle;
 
         // ============================================================
-        //  STAGE 4 — TRAFFIC SCAN
+        //  TRAFFIC SCAN
         //  - finestra 1200 ms
         // ============================================================
         private const int TRAFFIC_SCAN_WINDOW_MS = 1200;
 
         // ============================================================
-        //  STAGE 5 — HANGAR DOORS
+        //  HANGAR DOORS
         //   DALRIRIO_HANGAR_KNOB è una TITLE EVENT, NON una L:var.
         // ============================================================
         private const string LVAR_DOOR_FOURANTE = "L:DALRIRIO_DOOR_4ANTE";
@@ -64,7 +64,7 @@ namespace TeltaDex
         private const double DOOR_LVAR_EPS = 0.5;
 
         // ============================================================
-        //  STAGE 5+ — TRAFFIC + HANGAR STATE MACHINE
+        //  TRAFFIC + HANGAR STATE MACHINE
         // ============================================================
         private const double HANGAR_OPEN_DIST_M  = 20.0;
         /// <summary>
