@@ -762,7 +762,7 @@ _lastDbg = $"Loaded {icao} stands={(_stands?.Count ?? 0)} vdgsInst={(_airportCfg
         private void ArmOrDisarmByDbProximity(double latUse, double lonUse)
         {
             // scansione DB ogni 2.0 secondi
-            if ((DateTime.UtcNow - _lastDbCheckUtc).TotalMilliseconds < 2000.0)
+            if ((DateTime.UtcNow - _lastDbCheckUtc).TotalMilliseconds < DB_CHECK_MS)
                 return;
             _lastDbCheckUtc = DateTime.UtcNow;
 
@@ -883,7 +883,7 @@ StartSv2Timer();
             }
 
             // ARM RADIUS DEFINITIVO = 5000, UNLOCK 130
-            _activateRadiusM = 100.0;   // retrocompat (non usato per ARM)
+            _activateRadiusM = DB_ACTIVATE_RADIUS_M;   // retrocompat (non usato per ARM)
             // Overwrites any radii read from the airport file on every armed pass, so file values
             // of activationRadiusM and unlockRadiusM do not apply while armed.
             _unlockRadiusM = DB_UNLOCK_RADIUS_M;

@@ -271,8 +271,8 @@ namespace TeltaDex
         private DateTime _lastGoodUseUtc = DateTime.MinValue;
 
         // Moving average windows
-        private readonly double[] _maOver = new double[10];
-        private readonly double[] _maCross = new double[10];
+        private readonly double[] _maOver = new double[MA_N];
+        private readonly double[] _maCross = new double[MA_N];
         private int _maIdx = 0;
         private int _maCount = 0;
         private double _maOverSum = 0.0;

@@ -13,13 +13,13 @@ namespace TeltaDex
         private void Sim_OnRecvSimobjectDataBytype(SimConnect sender, SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data)
         {
             if (!_scanActive) return;
-            if (data.dwRequestID != 4u) return;
+            if (data.dwRequestID != (uint)REQUESTS.TrafficScan) return;
 
             // ignoriamo utente
             if (data.dwObjectID == SimConnect.SIMCONNECT_OBJECT_ID_USER) return;
 
             // prendi solo dati dentro finestra di scan (qualche ms)
-            if ((DateTime.UtcNow - _scanStartedUtc).TotalMilliseconds > 1200) return;
+            if ((DateTime.UtcNow - _scanStartedUtc).TotalMilliseconds > TRAFFIC_SCAN_WINDOW_MS) return;
 
             // This counter includes rows later rejected for cast failure, bad coordinates or zero
             // longitude; only the user aircraft, other request IDs and late rows are excluded.
@@ -322,7 +322,7 @@ namespace TeltaDex
 
             // range per la porta (montati)
             public double openRadiusM { get; set; } = 50.0;
-            public double closeRadiusM { get; set; } = 100.0;
+            public double closeRadiusM { get; set; } = HANGAR_CLOSE_DIST_M;
 
             // knob collegato
             public string knobId { get; set; }
@@ -594,7 +594,7 @@ namespace TeltaDex
                         if (d < best) { best = d; bestS = s; }
                     }
 
-                    if (bestS != null && best <= _activateRadiusM && best + 12.0 < dActive)
+                    if (bestS != null && best <= _activateRadiusM && best + SWITCH_MARGIN_M < dActive)
                     {
                         _stopLatDeg = bestS.stopLat;
                         _stopLonDeg = bestS.stopLon;
@@ -921,7 +921,7 @@ namespace TeltaDex
             if (_objIdByTitle.Count == 0) return;
 
             // throttle fisso: no anti-spam oscillazioni
-            if ((DateTime.UtcNow - _lastVdgsTickUtc).TotalMilliseconds < 500) return;
+            if ((DateTime.UtcNow - _lastVdgsTickUtc).TotalMilliseconds < VDGS_TICK_MS) return;
             _lastVdgsTickUtc = DateTime.UtcNow;
 
             // msgOver is compared as exact strings; any of these cases hides every part.

@@ -442,7 +442,7 @@ namespace TeltaDex
             // The SV2 position request ids 9101 to 9104 map one to one onto vehicles 1 to 4. The
             // handler returns before the _connected check, so these are processed even while
             // disconnected.
-            if (data.dwRequestID == 9101)
+            if (data.dwRequestID == (uint)REQUESTS.Sv2Pos)
             {
                 try
                 {
@@ -462,7 +462,7 @@ namespace TeltaDex
 
                 return;
             }
-            if (data.dwRequestID == 9102)
+            if (data.dwRequestID == (uint)REQUESTS.Sv2Pos2)
             {
                 try
                 {
@@ -479,7 +479,7 @@ namespace TeltaDex
                 catch { }
                 return;
             }
-            if (data.dwRequestID == 9103)
+            if (data.dwRequestID == (uint)REQUESTS.Sv2Pos3)
             {
                 try
                 {
@@ -496,7 +496,7 @@ namespace TeltaDex
                 catch { }
                 return;
             }
-            if (data.dwRequestID == 9104)
+            if (data.dwRequestID == (uint)REQUESTS.Sv2Pos4)
             {
                 try
                 {
@@ -516,7 +516,7 @@ namespace TeltaDex
             // ---------------------------------------
             // REQUEST 3 = UserLLA (hangar knobs)
             // ---------------------------------------
-            if (data.dwRequestID == 3)
+            if (data.dwRequestID == (uint)REQUESTS.UserLLA)
             {
                 try
                 {
@@ -568,7 +568,7 @@ namespace TeltaDex
             // ---------------------------------------
             // REQUEST 2 = PlaneTitle (UI only)
             // ---------------------------------------
-            if (data.dwRequestID == 2)
+            if (data.dwRequestID == (uint)REQUESTS.PlaneTitle)
             {
                 try
                 {
@@ -604,7 +604,7 @@ namespace TeltaDex
             // Everything past this point is the guidance engine, and it runs only on request 1,
             // the per-frame PlaneNum feed. Any other request id that reaches here is dropped
             // silently.
-            if (data.dwRequestID != 1) return;
+            if (data.dwRequestID != (uint)REQUESTS.PlaneNum) return;
 
             var acf = new PlaneNumData();
             // A payload that does not cast to PlaneNumData drops the whole frame rather than
@@ -702,9 +702,9 @@ namespace TeltaDex
                 // -0.5 m gives BACK. A band of ±0.5 m gives STOP. Only the positive remainder
                 // splits into SLOW or GO at SLOW_DIST_M. Moving the STOP test first would not
                 // change results, but moving the SLOW test earlier would swallow STOP.
-                if (over_f > 100.0) msgOver = "TOO FAR";
-                else if (over_f < -0.5) msgOver = "BACK";
-                else if (Math.Abs(over_f) <= 0.5) msgOver = "STOP";
+                if (over_f > SHOW_MAX_FWD_M) msgOver = "TOO FAR";
+                else if (over_f < -STOP_TOL_M) msgOver = "BACK";
+                else if (Math.Abs(over_f) <= STOP_TOL_M) msgOver = "STOP";
                 else
                 {
                     if (over_f <= SLOW_DIST_M) msgOver = "SLOW";

@@ -474,10 +474,10 @@ private void HangarDoorTick()
 
         // Radius semantics: "openRadiusM" is the open distance; "closeRadiusM" is the close distance.
         double openR = d.openRadiusM > 0 ? d.openRadiusM : 50.0;
-        double closeR = d.closeRadiusM > 0 ? d.closeRadiusM : 100.0;
+        double closeR = d.closeRadiusM > 0 ? d.closeRadiusM : HANGAR_CLOSE_DIST_M;
 
         // Close distance is capped at 100 m
-        double closeLimit = Math.Min(closeR, 100.0);
+        double closeLimit = Math.Min(closeR, HANGAR_CLOSE_DIST_M);
 
         bool fam = _doorOpenByFamily[i];
         bool newVal = fam;
@@ -592,7 +592,7 @@ private void WriteDoorFamilyLvar(DoorFamily fam, double value)
     double last = _doorLvarLastValue[i];
     // A NaN last value means nothing has been written yet, so the first write always goes out.
     // Values are 0 or 1, so a difference below 0.5 means the same state.
-    if (!double.IsNaN(last) && Math.Abs(last - value) < 0.5) return; // avoid spamming identical values
+    if (!double.IsNaN(last) && Math.Abs(last - value) < DOOR_LVAR_EPS) return; // avoid spamming identical values
 
     try
     {
@@ -646,7 +646,7 @@ private void WriteDoorFamilyLvar(DoorFamily fam, double value)
                         // Release is held for 8 s after the last sighting. With 1 s scans, a
                         // runway seen at t=0 stays occupied through the scans at t=1..7 and goes
                         // free at the first scan where 8 s have passed.
-                        if ((DateTime.UtcNow - lastTs).TotalSeconds >= 8.0)
+                        if ((DateTime.UtcNow - lastTs).TotalSeconds >= CLEAR_DELAY_SEC)
                             _runOccupied[runKey] = false;
                         else
                             _runOccupied[runKey] = true;

@@ -229,7 +229,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
         case Sv2Phase.IdleAt01:
             _dbgSv2 = "SV2 IdleAt01 d1=" + d1.ToString("F1") + " d2=" + d2.ToString("F1");
             // Dwell of 1800 ms at the endpoint before heading out again.
-            if ((DateTime.UtcNow - _sv2Vehicle.PhaseSinceUtc).TotalMilliseconds >= 1800)
+            if ((DateTime.UtcNow - _sv2Vehicle.PhaseSinceUtc).TotalMilliseconds >= SV2_DWELL_MS)
                 Sv2BeginDriveTo02();
             break;
 
@@ -254,7 +254,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
 
             // Stop radius. Throttle is cut and brakes are applied before the snap, so the vehicle
             // is not under power when it is placed on the endpoint.
-            if (d2 <= 12.0)
+            if (d2 <= SV2_ARRIVE_DIST_M)
             {
                 Sv2SendThrottleCut();
                 Sv2SendBrakesOn();
@@ -268,7 +268,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
 
         case Sv2Phase.IdleAt02:
             _dbgSv2 = "SV2 IdleAt02 d1=" + d1.ToString("F1") + " d2=" + d2.ToString("F1");
-            if ((DateTime.UtcNow - _sv2Vehicle.PhaseSinceUtc).TotalMilliseconds >= 1800)
+            if ((DateTime.UtcNow - _sv2Vehicle.PhaseSinceUtc).TotalMilliseconds >= SV2_DWELL_MS)
                 Sv2BeginDriveTo01();
             break;
 
@@ -291,7 +291,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
                 "SV2 SlowingTo01 d1=" + d1.ToString("F1") +
                 " hdg=" + _sv2Vehicle.CurHeading.ToString("F1");
 
-            if (d1 <= 12.0)
+            if (d1 <= SV2_ARRIVE_DIST_M)
             {
                 Sv2SendThrottleCut();
                 Sv2SendBrakesOn();
@@ -344,7 +344,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
     switch (_sv2Vehicle2.Phase)
     {
         case Sv2Phase.IdleAt01:
-            if ((DateTime.UtcNow - _sv2Vehicle2.PhaseSinceUtc).TotalMilliseconds >= 1800)
+            if ((DateTime.UtcNow - _sv2Vehicle2.PhaseSinceUtc).TotalMilliseconds >= SV2_DWELL_MS)
                 Sv2BeginDrive2To02();
             break;
 
@@ -358,7 +358,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
             break;
 
         case Sv2Phase.SlowingTo02:
-            if (d2 <= 12.0)
+            if (d2 <= SV2_ARRIVE_DIST_M)
             {
                 Sv2SendThrottleCut_2();
                 Sv2SendBrakesOn_2();
@@ -369,7 +369,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
             break;
 
         case Sv2Phase.IdleAt02:
-            if ((DateTime.UtcNow - _sv2Vehicle2.PhaseSinceUtc).TotalMilliseconds >= 1800)
+            if ((DateTime.UtcNow - _sv2Vehicle2.PhaseSinceUtc).TotalMilliseconds >= SV2_DWELL_MS)
                 Sv2BeginDrive2To01();
             break;
 
@@ -383,7 +383,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
             break;
 
         case Sv2Phase.SlowingTo01:
-            if (d1 <= 12.0)
+            if (d1 <= SV2_ARRIVE_DIST_M)
             {
                 Sv2SendThrottleCut_2();
                 Sv2SendBrakesOn_2();
@@ -426,7 +426,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
     switch (_sv2Vehicle3.Phase)
     {
         case Sv2Phase.IdleAt01:
-            if ((DateTime.UtcNow - _sv2Vehicle3.PhaseSinceUtc).TotalMilliseconds >= 1800)
+            if ((DateTime.UtcNow - _sv2Vehicle3.PhaseSinceUtc).TotalMilliseconds >= SV2_DWELL_MS)
                 Sv2BeginDrive3To02();
             break;
 
@@ -440,7 +440,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
             break;
 
         case Sv2Phase.SlowingTo02:
-            if (d2 <= 12.0)
+            if (d2 <= SV2_ARRIVE_DIST_M)
             {
                 Sv2SendThrottleCut_3();
                 Sv2SendBrakesOn_3();
@@ -451,7 +451,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
             break;
 
         case Sv2Phase.IdleAt02:
-            if ((DateTime.UtcNow - _sv2Vehicle3.PhaseSinceUtc).TotalMilliseconds >= 1800)
+            if ((DateTime.UtcNow - _sv2Vehicle3.PhaseSinceUtc).TotalMilliseconds >= SV2_DWELL_MS)
                 Sv2BeginDrive3To01();
             break;
 
@@ -465,7 +465,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
             break;
 
         case Sv2Phase.SlowingTo01:
-            if (d1 <= 12.0)
+            if (d1 <= SV2_ARRIVE_DIST_M)
             {
                 Sv2SendThrottleCut_3();
                 Sv2SendBrakesOn_3();
@@ -508,7 +508,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
     switch (_sv2Vehicle4.Phase)
     {
         case Sv2Phase.IdleAt01:
-            if ((DateTime.UtcNow - _sv2Vehicle4.PhaseSinceUtc).TotalMilliseconds >= 1800)
+            if ((DateTime.UtcNow - _sv2Vehicle4.PhaseSinceUtc).TotalMilliseconds >= SV2_DWELL_MS)
                 Sv2BeginDrive4To02();
             break;
 
@@ -522,7 +522,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
             break;
 
         case Sv2Phase.SlowingTo02:
-            if (d2 <= 12.0)
+            if (d2 <= SV2_ARRIVE_DIST_M)
             {
                 Sv2SendThrottleCut_4();
                 Sv2SendBrakesOn_4();
@@ -533,7 +533,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
             break;
 
         case Sv2Phase.IdleAt02:
-            if ((DateTime.UtcNow - _sv2Vehicle4.PhaseSinceUtc).TotalMilliseconds >= 1800)
+            if ((DateTime.UtcNow - _sv2Vehicle4.PhaseSinceUtc).TotalMilliseconds >= SV2_DWELL_MS)
                 Sv2BeginDrive4To01();
             break;
 
@@ -547,7 +547,7 @@ private void EnsurePuntoVehicleSpawned(PuntoVehicleState v)
             break;
 
         case Sv2Phase.SlowingTo01:
-            if (d1 <= 12.0)
+            if (d1 <= SV2_ARRIVE_DIST_M)
             {
                 Sv2SendThrottleCut_4();
                 Sv2SendBrakesOn_4();

@@ -479,11 +479,11 @@ namespace TeltaDex
             v.CompletedRoundTrips++;
 
             // Если маршрутов <= 4, на данном аэропорту ротация не выполняется
-            if (_puntoRoutes.Count <= 4)
+            if (_puntoRoutes.Count <= SV2_MAX_ACTIVE_VEHICLES)
                 return false;
 
             // Пока не набрано 3 полных цикла — ротация не нужна.
-            if (v.CompletedRoundTrips < 3)
+            if (v.CompletedRoundTrips < SV2_ROUNDTRIPS_BEFORE_ROTATE)
                 return false;
 
             // The vehicle's present route is excluded by id. Because it is still marked assigned,
@@ -569,7 +569,7 @@ namespace TeltaDex
 
                 // At most four vehicles run, and never more than there are routes. For example, 2
                 // routes give 2 vehicles and 7 routes give 4.
-                int activeVehicles = Math.Min(4, _puntoRoutes.Count);
+                int activeVehicles = Math.Min(SV2_MAX_ACTIVE_VEHICLES, _puntoRoutes.Count);
                 var assignedTitles = BuildAssignedSv2Titles(usableTitles, activeVehicles);
 
                 var created = new Sv2VehicleState[activeVehicles];
