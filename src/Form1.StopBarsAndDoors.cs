@@ -757,9 +757,7 @@ private void WriteDoorFamilyLvar(DoorFamily fam, double value)
                 _hdr.Top = 0;
                 _hdr.Width = ClientSize.Width;
                 _hdr.Height = 62;
-                // The blue component of the header color comes from SV2_TICK_MS, which must stay
-                // within 0..255 or Color.FromArgb throws.
-                _hdr.BackColor = Color.FromArgb(225, 235, SV2_TICK_MS);
+                _hdr.BackColor = Color.FromArgb(225, 235, 250);
                 _hdr.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
 
                 _picLogo = new PictureBox();
@@ -793,7 +791,7 @@ private void WriteDoorFamilyLvar(DoorFamily fam, double value)
             if (btnConnect != null)
             {
                 btnConnect.Left = 12;
-                btnConnect.Top = _hdr.Bottom + MA_N;
+                btnConnect.Top = _hdr.Bottom + 10;
                 btnConnect.Width = 170;
                 btnConnect.Height = 42;
                 btnConnect.Text = "Connect";
@@ -811,7 +809,7 @@ private void WriteDoorFamilyLvar(DoorFamily fam, double value)
                 // This depends on btnConnect being set up above. If btnConnect is null, this line
                 // throws.
                 lblVdgs.Left = btnConnect.Right + 12;
-                lblVdgs.Top = btnConnect.Top + MA_N;
+                lblVdgs.Top = btnConnect.Top + 10;
                 lblVdgs.Width = ClientSize.Width - lblVdgs.Left - 12;
                 lblVdgs.Height = btnConnect.Height;
                 lblVdgs.BorderStyle = BorderStyle.FixedSingle;
@@ -821,7 +819,7 @@ private void WriteDoorFamilyLvar(DoorFamily fam, double value)
                 lblVdgs.Visible = true;
                 lblVdgs.BackColor = card;
                 lblVdgs.ForeColor = textDark;
-                lblVdgs.Padding = new Padding(MA_N, 0, MA_N, 0);
+                lblVdgs.Padding = new Padding(10, 0, 10, 0);
             }
 
             // Hide old labels if present
